@@ -1,0 +1,11 @@
+namespace SolviTia.Core
+{
+    public enum SignInRejectKind
+    {
+        /// <summary>
+        /// The reply carried no account login to compare against.
+        /// </summary>
+        MissingAccountLogin,
+        LoginMismatch
+    }
+}
