@@ -5,7 +5,7 @@ namespace SolviTia.Core
         /// <summary>
         /// The reply carried no account login to compare against.
         /// </summary>
-        MissingAccountLogin,
-        LoginMismatch
+        ConfigMissingAccountLogin,
+        WrongLoginForProfile
     }
 }

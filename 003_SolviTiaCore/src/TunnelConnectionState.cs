@@ -5,6 +5,7 @@ namespace SolviTia.Core
         Disconnected,
         Connecting,
         Connected,
+        Disconnecting,
         /// <summary>
         /// Separate from Disconnected so a failed connection can be told apart from a normal stop.
         /// </summary>
