@@ -43,13 +43,17 @@ public partial class App : Application
 
         // Hosted services must be running before the tunnel is resolved and stopped, so a tunnel
         // left from an earlier run is shut down first.
-        await _host.StartAsync().ConfigureAwait(false);
+        // No ConfigureAwait(false) here: the window below must be made on the UI thread.
+        await _host.StartAsync();
 
         var tunnel = _host.Services.GetService<IVpnTunnel>();
         if (tunnel != null)
         {
-            await tunnel.StopAsync(default).ConfigureAwait(false);
+            await tunnel.StopAsync(default);
         }
+
+        var settings = _host.Services.GetRequiredService<IUserSettings>();
+        WindowsAutostart.SetEnabled(settings.StartWithWindows, Environment.ProcessPath ?? "");
 
         _host.Services.GetRequiredService<MainWindow>().Show();
         // Set only after the main window is shown, so the app stays alive while startup awaits

@@ -10,12 +10,40 @@ namespace SolviTia.App.Localization;
 /// </summary>
 public sealed class UiStrings
 {
+    public const string SignOutButton = nameof(SignOutButton);
+    public const string ConnectionConnectedModeParallel = nameof(ConnectionConnectedModeParallel);
+    public const string ConnectionConnectedGeneric = nameof(ConnectionConnectedGeneric);
+    public const string ConnectionStateOff = nameof(ConnectionStateOff);
+    public const string ConnectionStateConnecting = nameof(ConnectionStateConnecting);
+    public const string ConnectionStateDisconnecting = nameof(ConnectionStateDisconnecting);
+    public const string ButtonDisconnect = nameof(ButtonDisconnect);
+    public const string ButtonConnect = nameof(ButtonConnect);
+    public const string SignInErrorConfigMissingAccountLogin = nameof(SignInErrorConfigMissingAccountLogin);
+    public const string ApiUnauthorizedDefault = nameof(ApiUnauthorizedDefault);
+    public const string SignInErrorShimRestart = nameof(SignInErrorShimRestart);
+    public const string ApiUnauthorizedBearerExpired = nameof(ApiUnauthorizedBearerExpired);
+    public const string ApiForbiddenDeviceLimit = nameof(ApiForbiddenDeviceLimit);
+    public const string ApiForbiddenSubscriptionExpired = nameof(ApiForbiddenSubscriptionExpired);
+    public const string ApiForbiddenAccountInactive = nameof(ApiForbiddenAccountInactive);
+    public const string ApiForbiddenConfigPanelUnreachable = nameof(ApiForbiddenConfigPanelUnreachable);
+    public const string ApiForbiddenGenericFallback = nameof(ApiForbiddenGenericFallback);
+    public const string ApiTooManyRequests = nameof(ApiTooManyRequests);
+    public const string ApiRequestTimedOut = nameof(ApiRequestTimedOut);
+
     private readonly IUserSettings _settings;
 
     public UiStrings(IUserSettings settings)
     {
         _settings = settings;
+        Current = this;
     }
+
+    /// <summary>The instance DI made, for code that is not handed one (the tray texts).</summary>
+    public static UiStrings Current { get; private set; } = null!;
+
+    public string Tray_Tooltip => this[nameof(Tray_Tooltip)];
+
+    public string Tray_MenuExit => this[nameof(Tray_MenuExit)];
 
     /// <summary>
     /// Every lookup rereads the culture setting, so a change to UiCulture applies to the next read
