@@ -115,6 +115,16 @@ public sealed class ApiClientTests
     }
 
     [Fact]
+    public async Task AConfigSchemaNewerThanSupportedAsksForAnUpdate()
+    {
+        await using var stub = await StartStubAsync(Alice());
+        using var sp = TestServices.Fresh(new() { [Localization.StringTable.Text134() + ":MaxSupportedConfigSchemaVersion"] = "1" });
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => Client(sp, stub.BaseUrl).Api.GetConfigAsync(Basic("alice", "secret")));
+        Assert.Contains("update", ex.Message);
+    }
+
+    [Fact]
     public async Task UnreachableHostFallsBackToTheReserveIp()
     {
         using var key = RSA.Create(2048);
