@@ -45,21 +45,14 @@ public sealed class G : ITunnelEngine
 
     public async Task StartAsync(TunnelStartContext ctx, CancellationToken cancellationToken)
     {
-        var custom = ctx.Config.Configs?.Custom;
-        var nodes = custom?.Nodes;
-        if (nodes is null || nodes.Count == 0)
-        {
-            throw new InvalidOperationException("The config has no custom node.");
-        }
-
-        var node = nodes[ctx.CustomNodeIndex >= 0 && ctx.CustomNodeIndex < nodes.Count ? ctx.CustomNodeIndex : 0];
+        var node = TunnelSelection.CustomNode(ctx) ?? throw new InvalidOperationException("The config has no custom node.");
         if (string.IsNullOrWhiteSpace(node.Host) || node.Port is not int)
         {
             throw new InvalidOperationException("The custom node has no host or port.");
         }
 
         _node = node;
-        _token = custom!.Token;
+        _token = ctx.Config.Configs!.Custom!.Token;
 
         // One TLS handshake first, so a node that is down or shows another certificate fails here.
         await using ((await ConnectNodeAsync(cancellationToken).ConfigureAwait(false)).ConfigureAwait(false))

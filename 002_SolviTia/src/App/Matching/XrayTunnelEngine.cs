@@ -30,15 +30,8 @@ public sealed class XrayTunnelEngine : ITunnelEngine
 
     public async Task StartAsync(TunnelStartContext ctx, CancellationToken cancellationToken)
     {
-        var links = MarzbanLinkResolver.Resolve(ctx.Config.Configs?.Marzban);
-        if (links.Count == 0)
-        {
-            throw new InvalidOperationException("The config has no Marzban link.");
-        }
-
-        // A saved index may fall outside a shorter list; the first link is taken then.
-        var index = ctx.MarzbanNodeIndex >= 0 && ctx.MarzbanNodeIndex < links.Count ? ctx.MarzbanNodeIndex : 0;
-        if (!VlessUriParser.TryParse(links[index], out var endpoint, out var error) || endpoint is null)
+        var link = TunnelSelection.MarzbanLink(ctx) ?? throw new InvalidOperationException("The config has no Marzban link.");
+        if (!VlessUriParser.TryParse(link, out var endpoint, out var error) || endpoint is null)
         {
             throw new InvalidOperationException(error);
         }
