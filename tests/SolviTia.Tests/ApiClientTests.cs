@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.DependencyInjection;
@@ -152,6 +153,32 @@ public sealed class ApiClientTests
         finally
         {
             root.Remove(publicOnly);
+        }
+    }
+
+    [Fact]
+    public async Task AnApiThatNeverAnswersIsATimeoutErrorWhileTheCallersCancelStaysACancel()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            using var sp = TestServices.Fresh(services: s =>
+            {
+                s.AddHttpClient(Localization.StringTable.Text137(), c => c.Timeout = TimeSpan.FromMilliseconds(300));
+                s.AddHttpClient(Localization.StringTable.Text138(), c => c.Timeout = TimeSpan.FromMilliseconds(300));
+            });
+            var api = Client(sp, $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}").Api;
+
+            var ex = await Assert.ThrowsAsync<SolviTiaApiException>(() => api.GetInfoAsync());
+            Assert.Contains("canceled", ex.Message);
+
+            using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => api.GetInfoAsync(cts.Token));
+        }
+        finally
+        {
+            silent.Stop();
         }
     }
 }

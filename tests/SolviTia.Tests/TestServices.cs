@@ -25,18 +25,18 @@ internal static class TestServices
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolviTia");
 
     /// <summary>A fresh data directory and a provider whose reserve IP is this machine.</summary>
-    public static ServiceProvider Fresh(Dictionary<string, string?>? extra = null)
+    public static ServiceProvider Fresh(Dictionary<string, string?>? extra = null, Action<IServiceCollection>? services = null)
     {
         if (Directory.Exists(DataDirectory))
         {
             Directory.Delete(DataDirectory, true);
         }
 
-        return Build(extra);
+        return Build(extra, services);
     }
 
     /// <summary>A new provider over the same data directory, as a restarted program sees it.</summary>
-    public static ServiceProvider Build(Dictionary<string, string?>? extra = null)
+    public static ServiceProvider Build(Dictionary<string, string?>? extra = null, Action<IServiceCollection>? services = null)
     {
         var values = new Dictionary<string, string?>
         {
@@ -50,6 +50,8 @@ internal static class TestServices
         }
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-        return new ServiceCollection().AddSolviTiaInfrastructure(configuration).BuildServiceProvider();
+        var collection = new ServiceCollection().AddSolviTiaInfrastructure(configuration);
+        services?.Invoke(collection);
+        return collection.BuildServiceProvider();
     }
 }

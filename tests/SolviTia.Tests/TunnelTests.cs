@@ -108,6 +108,23 @@ public sealed class TunnelTests
     }
 
     [Fact]
+    public async Task TheOrchestratorsTunValueStartsTheEnginesInTunMode()
+    {
+        await using var stub = await ApiClientTests.StartStubAsync(ApiClientTests.Alice());
+        using var sp = TestServices.Fresh();
+        var cfg = await SignInAsync(sp, stub);
+        var settings = sp.GetRequiredService<IUserSettings>();
+        settings.XrayExecutablePathOverride = V2ray;
+        settings.VpnTrafficMode = StringTable.Text094();
+        var tunnel = Tunnel(sp, "custom");
+
+        // Only TUN mode needs wintun.dll beside the core, and there is none beside v2ray.
+        var ex = await Assert.ThrowsAsync<FileNotFoundException>(() => tunnel.StartAsync(new TunnelStartContext { Config = cfg }));
+        Assert.EndsWith("wintun.dll", ex.FileName);
+        Assert.Equal(TunnelConnectionState.Error, tunnel.State);
+    }
+
+    [Fact]
     public async Task MarzbanRunsTheCoreOnTheWrittenInboundPortAndDisconnectEndsIt()
     {
         await using var stub = await ApiClientTests.StartStubAsync(ApiClientTests.Alice());
@@ -127,7 +144,8 @@ public sealed class TunnelTests
         }
 
         Assert.NotEmpty(ProcessesRunning(configPath));
-        await tunnel.StopAsync();
+        // App.OnExit is async void: the stop must be done before its first await yields.
+        Assert.True(tunnel.StopAsync().IsCompletedSuccessfully);
         Assert.Empty(ProcessesRunning(configPath));
         Assert.Null(tunnel.LocalSocksProxyPort);
     }

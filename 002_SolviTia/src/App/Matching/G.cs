@@ -76,7 +76,7 @@ public sealed class G : ITunnelEngine
         LocalSocksProxyPort = port;
     }
 
-    public async Task StopAsync(CancellationToken cancellationToken)
+    public Task StopAsync(CancellationToken cancellationToken)
     {
         LocalSocksProxyPort = null;
         _cts?.Cancel();
@@ -90,7 +90,8 @@ public sealed class G : ITunnelEngine
         _connections.Clear();
         _cts?.Dispose();
         _cts = null;
-        await _xray.StopAsync(cancellationToken).ConfigureAwait(false);
+        _xray.Stop();
+        return Task.CompletedTask;
     }
 
     private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Localization;
 using ProtocolType = SolviTia.Core.ProtocolType;
 using SolviTia.Core.Services;
 using SolviTia.Core.Vless;
@@ -48,14 +49,15 @@ public sealed class XrayTunnelEngine : ITunnelEngine
         LocalSocksProxyPort = port;
     }
 
-    public async Task StopAsync(CancellationToken cancellationToken)
+    public Task StopAsync(CancellationToken cancellationToken)
     {
         LocalSocksProxyPort = null;
-        await _xray.StopAsync(cancellationToken).ConfigureAwait(false);
+        _xray.Stop();
+        return Task.CompletedTask;
     }
 
     internal static bool IsTunMode(IUserSettings settings) =>
-        string.Equals(settings.VpnTrafficMode?.Trim(), "Tun", StringComparison.OrdinalIgnoreCase);
+        string.Equals(settings.VpnTrafficMode, StringTable.Text094(), StringComparison.OrdinalIgnoreCase);
 
     private static int GetFreeLoopbackPort()
     {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -109,7 +110,15 @@ public sealed class SubscriptionApiClient : IApiClient
             // so the request goes out as plain http on the original port and is not wrapped twice.
             var reserveUri = new UriBuilder(uri) { Scheme = Uri.UriSchemeHttp, Host = _options.FallbackApiIp, Port = uri.Port }.Uri;
             _log.Warn($"API host {uri.Host} unreachable ({ex.Message}); retrying through the reserve IP {_options.FallbackApiIp}.");
-            response = await SendOnceAsync(_reserve, reserveUri, auth, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                response = await SendOnceAsync(_reserve, reserveUri, auth, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException timeout) when (!cancellationToken.IsCancellationRequested)
+            {
+                // The HttpClient timeout elapsed on both tries; the message keeps its cancellation text.
+                throw new SolviTiaApiException(HttpStatusCode.RequestTimeout, null, timeout.Message);
+            }
         }
 
         using (response)
