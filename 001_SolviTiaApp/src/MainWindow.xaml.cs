@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         Loaded += (_, _) =>
         {
             tray.Initialize(this);
-            tray.SetTexts(UiStrings.Current.Tray_Tooltip, UiStrings.Current.Tray_MenuExit);
+            tray.SetTexts(UiStrings.Current.Tray_MenuOpen, UiStrings.Current.Tray_MenuExit);
         };
     }
 

@@ -65,9 +65,10 @@ public partial class App : Application
     /// Stops the tunnel before the tray and log writer are disposed and the host is stopped, so the
     /// shutdown steps can still use them.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
-        // Any failure during shutdown is swallowed so that base.OnExit still runs.
+        // Any failure during shutdown is swallowed so that base.OnExit still runs. Each step is
+        // waited for here, since the process can end as soon as OnExit returns.
         try
         {
             if (_host != null)
@@ -75,7 +76,7 @@ public partial class App : Application
                 var tunnel = _host.Services.GetService<IVpnTunnel>();
                 if (tunnel != null)
                 {
-                    await tunnel.StopAsync(default).ConfigureAwait(false);
+                    tunnel.StopAsync(default).GetAwaiter().GetResult();
                 }
 
                 _host.Services.GetService<TrayService>()?.Dispose();
@@ -84,7 +85,7 @@ public partial class App : Application
                     logWriter.Dispose();
                 }
 
-                await _host.StopAsync().ConfigureAwait(false);
+                _host.StopAsync().GetAwaiter().GetResult();
                 _host.Dispose();
             }
         }

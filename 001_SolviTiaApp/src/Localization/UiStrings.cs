@@ -41,9 +41,10 @@ public sealed class UiStrings
     /// <summary>The instance DI made, for code that is not handed one (the tray texts).</summary>
     public static UiStrings Current { get; private set; } = null!;
 
-    public string Tray_Tooltip => this[nameof(Tray_Tooltip)];
+    /// <summary>The tray's open and exit labels, under the keys whose English text the tray starts with.</summary>
+    public string Tray_MenuOpen => this[StringTable.GetString189()];
 
-    public string Tray_MenuExit => this[nameof(Tray_MenuExit)];
+    public string Tray_MenuExit => this[StringTable.GetString191()];
 
     /// <summary>
     /// Every lookup rereads the culture setting, so a change to UiCulture applies to the next read

@@ -534,6 +534,14 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task RefreshPingAsync()
     {
+        // A call from a pool thread (after a config apply) is moved to the UI thread, so the busy
+        // flag and the row list are only read and changed there.
+        if (!Application.Current.Dispatcher.CheckAccess())
+        {
+            await await Application.Current.Dispatcher.InvokeAsync(RefreshPingAsync);
+            return;
+        }
+
         // An empty list or a ping run already in progress skips the call, so overlapping pings
         // never run at the same time.
         if (Locations.Count == 0 || IsPinging)
