@@ -25,18 +25,30 @@ internal static class SocketHandlerFactory
                 // negotiated here.
                 var port = ep.Port is -1 or 0 ? 443 : ep.Port;
                 var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-                // The endpoint host is ignored; only its port is used, so all requests from this
-                // handler reach the reserve IP.
-                await socket.ConnectAsync(IPAddress.Parse(fallbackIp), port, token).ConfigureAwait(false);
-                // Ownership chains down: disposing the SslStream closes the NetworkStream, which
-                // closes the socket.
-                var ns = new NetworkStream(socket, ownsSocket: true);
-                var ssl = new SslStream(ns, leaveInnerStreamOpen: false);
-                // TLS is done inside the callback, so the handler treats the returned stream as
-                // already secured and validates against the reserve host name, not the IP.
-                await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = fallbackHost }, token).ConfigureAwait(false);
+                SslStream? ssl = null;
+                try
+                {
+                    // The endpoint host is ignored; only its port is used, so all requests from this
+                    // handler reach the reserve IP.
+                    await socket.ConnectAsync(IPAddress.Parse(fallbackIp), port, token).ConfigureAwait(false);
+                    // Ownership chains down: disposing the SslStream closes the NetworkStream, which
+                    // closes the socket.
+                    var ns = new NetworkStream(socket, ownsSocket: true);
+                    ssl = new SslStream(ns, leaveInnerStreamOpen: false);
+                    // TLS is done inside the callback, so the handler treats the returned stream as
+                    // already secured and validates against the reserve host name, not the IP.
+                    await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = fallbackHost }, token).ConfigureAwait(false);
 
-                return ssl;
+                    return ssl;
+                }
+                catch
+                {
+                    // A failed connect or handshake releases the socket here; on success the
+                    // handler owns the returned stream.
+                    ssl?.Dispose();
+                    socket.Dispose();
+                    throw;
+                }
             },
         };
     }

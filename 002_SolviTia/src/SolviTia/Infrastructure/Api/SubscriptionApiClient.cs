@@ -106,9 +106,9 @@ public sealed class SubscriptionApiClient : IApiClient
         }
         catch (Exception ex) when (ex is HttpRequestException || (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested))
         {
-            // The reserve handler connects to the reserve IP and does TLS for the API host itself,
-            // so the request goes out as plain http on the original port and is not wrapped twice.
-            var reserveUri = new UriBuilder(uri) { Scheme = Uri.UriSchemeHttp, Host = _options.FallbackApiIp, Port = uri.Port }.Uri;
+            // The reserve handler connects to the reserve IP and does TLS for the API host itself;
+            // SocketsHttpHandler takes the SslStream it returns as the secured connection.
+            var reserveUri = new UriBuilder(uri) { Host = _options.FallbackApiIp }.Uri;
             _log.Warn($"API host {uri.Host} unreachable ({ex.Message}); retrying through the reserve IP {_options.FallbackApiIp}.");
             try
             {
