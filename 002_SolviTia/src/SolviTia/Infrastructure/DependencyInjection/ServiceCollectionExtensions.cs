@@ -108,11 +108,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<WindowsTunFullTunnelRouting>();
 
         services.AddSingleton<global::App.Matching.XrayTunnelEngine>();
-        services.AddSingleton<global::App.Matching.G>();
+        services.AddSingleton<global::App.Matching.CustomTunnelEngine>();
 
-        // Engines are passed in a fixed order: XrayTunnelEngine first, then G.
+        // Engines are passed in a fixed order: XrayTunnelEngine first, then CustomTunnelEngine.
         services.AddSingleton<IVpnTunnel>(static p => new VpnTunnelOrchestrator(
-            new ITunnelEngine[] { p.GetRequiredService<global::App.Matching.XrayTunnelEngine>(), p.GetRequiredService<global::App.Matching.G>() },
+            new ITunnelEngine[] { p.GetRequiredService<global::App.Matching.XrayTunnelEngine>(), p.GetRequiredService<global::App.Matching.CustomTunnelEngine>() },
             p.GetRequiredService<IUserSettings>(),
             p.GetRequiredService<ILogFileWriter>(),
             p.GetRequiredService<IWindowsSystemProxyToggle>(),

@@ -16,7 +16,7 @@ namespace App.Matching;
 /// Custom-protocol tunnel: a local SOCKS5 listener whose connections each go to the custom node
 /// over TLS as an HTTP CONNECT with the subscription's bearer token.
 /// </summary>
-public sealed class G : ITunnelEngine
+public sealed class CustomTunnelEngine : ITunnelEngine
 {
     private readonly IUserSettings _settings;
     private readonly ILogFileWriter _log;
@@ -27,7 +27,7 @@ public sealed class G : ITunnelEngine
     private CustomNode? _node;
     private string? _token;
 
-    public G(
+    public CustomTunnelEngine(
         IUserSettings settings,
         IAppPaths paths,
         ITunnelBinaryLocator locator,
