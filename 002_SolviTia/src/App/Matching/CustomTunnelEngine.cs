@@ -68,7 +68,7 @@ public sealed class CustomTunnelEngine : ITunnelEngine
 
         if (XrayTunnelEngine.IsTunMode(_settings))
         {
-            await _xray.StartAsync(SingboxConfigBuilder.BuildLocalConfig(port), "xray-custom.json", true, cancellationToken).ConfigureAwait(false);
+            await _xray.StartAsync(XrayConfigBuilder.BuildLocalConfig(port), "xray-custom.json", true, cancellationToken).ConfigureAwait(false);
             LocalSocksProxyPort = null;
             return;
         }

@@ -39,13 +39,13 @@ public sealed class XrayTunnelEngine : ITunnelEngine
 
         if (IsTunMode(_settings))
         {
-            await _xray.StartAsync(SingboxConfigBuilder.BuildConfig(endpoint), "xray-marzban.json", true, cancellationToken).ConfigureAwait(false);
+            await _xray.StartAsync(XrayConfigBuilder.BuildConfig(endpoint), "xray-marzban.json", true, cancellationToken).ConfigureAwait(false);
             LocalSocksProxyPort = null;
             return;
         }
 
         var port = GetFreeLoopbackPort();
-        await _xray.StartAsync(SingboxConfigBuilder.BuildConfigWithPort(endpoint, port), "xray-marzban.json", false, cancellationToken).ConfigureAwait(false);
+        await _xray.StartAsync(XrayConfigBuilder.BuildConfigWithPort(endpoint, port), "xray-marzban.json", false, cancellationToken).ConfigureAwait(false);
         LocalSocksProxyPort = port;
     }
 

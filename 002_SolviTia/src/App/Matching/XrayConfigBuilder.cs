@@ -3,7 +3,7 @@ using Localization;
 namespace App.Matching;
 
 /// <summary>Builds the proxy engine's JSON config for a VLESS endpoint.</summary>
-internal static class SingboxConfigBuilder
+internal static class XrayConfigBuilder
 {
     /// <summary>
     /// Builds a config whose single inbound listens on the given port and whose single outbound is
