@@ -28,15 +28,15 @@ public sealed class TunnelRuntimeBootstrapper : ITunnelRuntimeBootstrapper
             throw new InvalidOperationException("Xray çıktı dizini çözümlenemedi.");
 
         Directory.CreateDirectory(binDir);
-        var wintunSys = Path.Combine(binDir, "wintun.dll");
-        if (File.Exists(xrayExecutablePath) && File.Exists(wintunSys))
+        var wintunDll = Path.Combine(binDir, "wintun.dll");
+        if (File.Exists(xrayExecutablePath) && File.Exists(wintunDll))
             return;
 
         if (!_opt.AllowRuntimeDownload)
         {
             var missing = new List<string>();
             if (!File.Exists(xrayExecutablePath)) missing.Add("xray.exe");
-            if (!File.Exists(wintunSys)) missing.Add("wintun.dll");
+            if (!File.Exists(wintunDll)) missing.Add("wintun.dll");
             throw new FileNotFoundException(
                 $"Tünel çalışma dosyaları bulunamadı: {string.Join(", ", missing)}. " +
                 "İndirmeye izin vermek için ayarlara bakın veya geliştirici build’ını güncelleyin.");
@@ -45,7 +45,7 @@ public sealed class TunnelRuntimeBootstrapper : ITunnelRuntimeBootstrapper
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (File.Exists(xrayExecutablePath) && File.Exists(wintunSys))
+            if (File.Exists(xrayExecutablePath) && File.Exists(wintunDll))
                 return;
 
             _log.Info($"Tünel araç zincirinin hazırlanması: {binDir}");
@@ -60,7 +60,7 @@ public sealed class TunnelRuntimeBootstrapper : ITunnelRuntimeBootstrapper
                     xrayExecutablePath).ConfigureAwait(false);
             }
 
-            if (!File.Exists(wintunSys))
+            if (!File.Exists(wintunDll))
             {
                 _log.Info("Wintun DLL indiriliyor…");
                 await DownloadAndExtractZipPickEntryAsync(
@@ -76,10 +76,10 @@ public sealed class TunnelRuntimeBootstrapper : ITunnelRuntimeBootstrapper
                         return amd64 ?? all.FirstOrDefault(e =>
                             NormalizeEntryPath(e).Contains("/x64/", StringComparison.OrdinalIgnoreCase)) ?? all.FirstOrDefault();
                     },
-                    wintunSys).ConfigureAwait(false);
+                    wintunDll).ConfigureAwait(false);
             }
 
-            if (!File.Exists(xrayExecutablePath) || !File.Exists(wintunSys))
+            if (!File.Exists(xrayExecutablePath) || !File.Exists(wintunDll))
                 throw new FileNotFoundException("Xray veya wintun indirmesi tamamlanamadı.");
         }
         finally

@@ -103,8 +103,8 @@ public sealed class VpnTunnelOrchestrator : SolviTia.Core.Services.IVpnTunnel, I
                 var localSocksPort = engine.LocalSocksProxyPort;
                 // The system proxy is pointed at the engine's SOCKS port unless the traffic mode
                 // matches the excluded value.
-                var wantsSoftSystemMirror = !string.Equals(_userSettings.VpnTrafficMode, Localization.StringTable.Text094(), StringComparison.OrdinalIgnoreCase);
-                if (localSocksPort is int socksPort && wantsSoftSystemMirror)
+                var usesSystemProxy = !string.Equals(_userSettings.VpnTrafficMode, Localization.StringTable.Text094(), StringComparison.OrdinalIgnoreCase);
+                if (localSocksPort is int socksPort && usesSystemProxy)
                 {
                     try
                     {
@@ -116,7 +116,7 @@ public sealed class VpnTunnelOrchestrator : SolviTia.Core.Services.IVpnTunnel, I
                         _log.Warn(Localization.StringTable.Text166() + ex.Message);
                     }
                 }
-                else if (localSocksPort is int configuredPort && !wantsSoftSystemMirror)
+                else if (localSocksPort is int configuredPort && !usesSystemProxy)
                 {
                     _log.Info($"{Localization.StringTable.Text167()}{configuredPort}{Localization.StringTable.Text168()}");
                 }
