@@ -35,7 +35,7 @@ public sealed class UserAgentProvider : IUserAgentProvider
     /// </summary>
     public string CurrentUserAgent => _current ?? _options.FallbackUserAgent;
 
-    public void UpdateFromServer(string expectedUserAgent)
+    public void UpdateFromServer(string? expectedUserAgent)
     {
         // Blank input is ignored, keeping the existing value and the saved setting unchanged.
         if (string.IsNullOrWhiteSpace(expectedUserAgent))
