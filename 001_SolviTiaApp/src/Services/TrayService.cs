@@ -20,7 +20,7 @@ public sealed class TrayService : IDisposable
 {
     private readonly NotifyIcon _notifyIcon = new();
     private Window? _mainWindow;
-    private System.Drawing.Bitmap? _legacyBitmap;
+    private System.Drawing.Bitmap? _iconBitmap;
 
     public void Initialize(Window mainWindow)
     {
@@ -68,8 +68,8 @@ public sealed class TrayService : IDisposable
 
             // The bitmap is kept in a field so Dispose can release it; the icon made from its
             // handle relies on it.
-            _legacyBitmap = new System.Drawing.Bitmap(pngPath);
-            return System.Drawing.Icon.FromHandle(_legacyBitmap.GetHicon());
+            _iconBitmap = new System.Drawing.Bitmap(pngPath);
+            return System.Drawing.Icon.FromHandle(_iconBitmap.GetHicon());
         }
         catch
         {
@@ -114,6 +114,6 @@ public sealed class TrayService : IDisposable
         // after exit.
         _notifyIcon.Visible = false;
         _notifyIcon.Dispose();
-        _legacyBitmap?.Dispose();
+        _iconBitmap?.Dispose();
     }
 }

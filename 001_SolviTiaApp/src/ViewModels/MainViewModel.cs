@@ -32,7 +32,7 @@ public partial class MainViewModel : ObservableObject
     private readonly SemaphoreSlim _configGate = new(1, 1);
     private bool _suppressLocationSave;
     private string? _sessionLogin;
-    private string? _sessionPassword_value;
+    private string? _sessionPasswordValue;
 
     /// <summary>True when the user completed password sign-in.</summary>
     public bool IsSubscriptionPasswordSignedIn => _settings.SubscriptionSignedInWithPassword;
@@ -220,7 +220,7 @@ public partial class MainViewModel : ObservableObject
             ValidateAccountLoginMatchesProfile(cfg, saved);
 
             _sessionLogin = saved;
-            _sessionPassword_value = pw;
+            _sessionPasswordValue = pw;
             if (!_settings.SubscriptionSignedInWithPassword)
             {
                 _settings.SubscriptionSignedInWithPassword = true;
@@ -271,7 +271,7 @@ public partial class MainViewModel : ObservableObject
             // are present. This keeps the setting consistent with the secure store.
             var pair = !string.IsNullOrWhiteSpace(saved) && !string.IsNullOrEmpty(p);
             _sessionLogin = pair ? saved : null;
-            _sessionPassword_value = pair ? p : null;
+            _sessionPasswordValue = pair ? p : null;
             if (_settings.SubscriptionSignedInWithPassword != pair)
             {
                 _settings.SubscriptionSignedInWithPassword = pair;
@@ -428,7 +428,7 @@ public partial class MainViewModel : ObservableObject
 
             _settings.SubscriptionSignedInWithPassword = true;
             _sessionLogin = login;
-            _sessionPassword_value = Password;
+            _sessionPasswordValue = Password;
             _settings.SavedLogin = login;
             // The password is persisted before the settings are saved with
             // SubscriptionSignedInWithPassword set to true. If the app stops in between, the next
@@ -482,7 +482,7 @@ public partial class MainViewModel : ObservableObject
         await _sessionPassword.SetPasswordAsync(null).ConfigureAwait(false);
 
         _sessionLogin = null;
-        _sessionPassword_value = null;
+        _sessionPasswordValue = null;
         _settings.SavedLogin = null;
         _settings.SubscriptionSignedInWithPassword = false;
         _settings.Save();
@@ -828,15 +828,14 @@ public partial class MainViewModel : ObservableObject
             // If the in-memory credentials are missing, they are rebuilt from the saved login and
             // the stored password. They are filled only when both parts are present, so a half
             // pair never reaches the request.
-            if (string.IsNullOrWhiteSpace(_sessionLogin) || _sessionPassword_value is null)
+            if (string.IsNullOrWhiteSpace(_sessionLogin) || _sessionPasswordValue is null)
             {
                 var saved = _settings.SavedLogin?.Trim();
-                var keptLogin = saved;
                 var pw = await _sessionPassword.GetPasswordAsync(ct).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(saved) && !string.IsNullOrEmpty(pw))
                 {
-                    _sessionLogin = keptLogin;
-                    _sessionPassword_value = pw;
+                    _sessionLogin = saved;
+                    _sessionPasswordValue = pw;
                 }
             }
 
@@ -845,22 +844,22 @@ public partial class MainViewModel : ObservableObject
             // argument always wins over both branches.
             if (configOptions is null && _settings.SubscriptionSignedInWithPassword
                                        && !string.IsNullOrWhiteSpace(_sessionLogin)
-                                       && _sessionPassword_value is not null)
+                                       && _sessionPasswordValue is not null)
             {
                 configOptions = new ConfigFetchOptions
                 {
                     UseBasicAuthOnly = true,
                     BasicLoginOverride = _sessionLogin,
-                    BasicPasswordOverride = _sessionPassword_value,
+                    BasicPasswordOverride = _sessionPasswordValue,
                 };
             }
             else if (configOptions is null && !string.IsNullOrWhiteSpace(_sessionLogin)
-                                             && _sessionPassword_value is not null)
+                                             && _sessionPasswordValue is not null)
             {
                 configOptions = new ConfigFetchOptions
                 {
                     BasicLoginOverride = _sessionLogin,
-                    BasicPasswordOverride = _sessionPassword_value,
+                    BasicPasswordOverride = _sessionPasswordValue,
                 };
             }
 
@@ -894,7 +893,7 @@ public partial class MainViewModel : ObservableObject
             if (!string.IsNullOrEmpty(pw) && string.Equals(saved, accountLogin, StringComparison.OrdinalIgnoreCase))
             {
                 _sessionLogin = saved;
-                _sessionPassword_value = pw;
+                _sessionPasswordValue = pw;
                 if (!_settings.SubscriptionSignedInWithPassword)
                 {
                     _settings.SubscriptionSignedInWithPassword = true;
@@ -1068,8 +1067,7 @@ public partial class MainViewModel : ObservableObject
 
     private async Task PingLocationAsync(LocationRow row)
     {
-        var disp = Application.Current.Dispatcher;
-        await disp.InvokeAsync(() => row.PingDisplay = "?");
+        await Application.Current.Dispatcher.InvokeAsync(() => row.PingDisplay = "?");
         var ms = await TcpLatency.MeasureAsync(row.Host, row.Port, 3500).ConfigureAwait(false);
         await Application.Current.Dispatcher.InvokeAsync(() =>
             row.PingDisplay = ms is null ? "—" : ms.Value + " ms");
@@ -1084,7 +1082,7 @@ public partial class MainViewModel : ObservableObject
         var want = ConfigProtocolResolver.ResolvePrimaryProtocol(cfg, _settings.PreferredProtocol);
         if (want is null)
             return 0;
-        var want2 = want.Value switch
+        var wantNodeIndex = want.Value switch
         {
             ProtocolType.Marzban => _settings.SelectedNodeIndexMarzban,
             ProtocolType.Custom => _settings.SelectedNodeIndexCustom,
@@ -1092,7 +1090,7 @@ public partial class MainViewModel : ObservableObject
         };
         for (var i = 0; i < Locations.Count; i++)
         {
-            if (Locations[i].Protocol == want && Locations[i].NodeIndex == want2)
+            if (Locations[i].Protocol == want && Locations[i].NodeIndex == wantNodeIndex)
                 return i;
         }
 
