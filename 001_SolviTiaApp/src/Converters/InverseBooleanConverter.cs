@@ -9,11 +9,11 @@ public sealed class InverseBooleanConverter : IValueConverter
     /// Non-bool input, including null, is treated as false and shows as true.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is bool b ? !b : true;
+        => value is not true;
 
     /// <summary>
     /// Anything that is not a bool converts back to false.
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is bool b ? !b : false;
+        => value is false;
 }

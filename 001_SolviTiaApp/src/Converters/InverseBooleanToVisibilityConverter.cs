@@ -10,11 +10,11 @@ public sealed class InverseBooleanToVisibilityConverter : IValueConverter
     /// Only a true bool hides the element; null or non-bool input stays visible.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is bool b && b ? Visibility.Collapsed : Visibility.Visible;
+        => value is true ? Visibility.Collapsed : Visibility.Visible;
 
     /// <summary>
     /// Anything other than Visible, including Hidden, converts back to true.
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is Visibility visibility && visibility == Visibility.Visible ? false : true;
+        => value is not Visibility.Visible;
 }
