@@ -144,7 +144,7 @@ public sealed class TunnelTests
         }
 
         Assert.NotEmpty(ProcessesRunning(configPath));
-        // App.OnExit is async void: the stop must be done before its first await yields.
+        // App.OnExit blocks on this stop on the UI thread, so it must finish without yielding.
         Assert.True(tunnel.StopAsync().IsCompletedSuccessfully);
         Assert.Empty(ProcessesRunning(configPath));
         Assert.Null(tunnel.LocalSocksProxyPort);
